@@ -9,15 +9,15 @@ namespace CalbeTor.Model
     [Serializable]
     public sealed class UpdateVersionRecord : IUpdateVersionRecord
     {
-        public IDictionary<Guid, Version> NewVersionsToSet { get; set; }
-        public ICollection<Guid> NewVersionsToDelete { get; set; }
-        public IDictionary<Guid, string> BackupClientNamePropsToSet { get; set; }
-        public IDictionary<Guid, string> BackupClientLatestVersionPropsToSet { get; set; }
-        public IDictionary<Guid, bool> BackupClientInstallPropsToSet { get; set; }
-        public IDictionary<Guid, bool> BackupClientDeletedPropsToSet { get; set; }
-        public ICollection<BackupClient> BackupClientsToAdd { get; set; }
-        public ICollection<Guid> BackupClientsToDelete { get; set; }
-        public IDictionary<Guid, string> CohortsToSet { get; set; }
+        public IDictionary<Guid, Version> NewVersionsToSet { get; set; } = new Dictionary<Guid, Version>();
+        public ICollection<Guid> NewVersionsToDelete { get; set; } = new List<Guid>();
+        public IDictionary<Guid, string> BackupClientNamePropsToSet { get; set; } = new Dictionary<Guid, string>();
+        public IDictionary<Guid, string> BackupClientLatestVersionPropsToSet { get; set; } = new Dictionary<Guid, string>();
+        public IDictionary<Guid, bool> BackupClientInstallPropsToSet { get; set; } = new Dictionary<Guid, bool>();
+        public IDictionary<Guid, bool> BackupClientDeletedPropsToSet { get; set; } = new Dictionary<Guid, bool>();
+        public ICollection<BackupClient> BackupClientsToAdd { get; set; } = new List<BackupClient>();
+        public ICollection<Guid> BackupClientsToDelete { get; set; } = new List<Guid>();
+        public IDictionary<Guid, string> CohortsToSet { get; set; } = new Dictionary<Guid, string>();
 
         /// <summary>
         /// True if any change collection holds an entry; a null collection counts as empty, so a

@@ -1498,7 +1498,7 @@ public class RegistryUtils : IRegistryUtils
 
         // The AppId comes from the last segment of the key's full path, which is the subkey name.
         // A name that is not a GUID yields null, and callers skip such entries.
-        if (Guid.TryParse(Path.GetFileName(client.Name), out Guid id))
+        if (Guid.TryParse(client.Name.Substring(client.Name.LastIndexOf('\\') + 1), out Guid id))
         {
             backupClient.AppId = id;
         }

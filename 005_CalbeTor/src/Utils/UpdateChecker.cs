@@ -194,8 +194,7 @@ public class UpdateChecker : IUpdateChecker
     }
 
     /// <summary>
-    /// In record mode the first value queued for an app wins and later ones are dropped. If the
-    /// pending collection is null, the change is silently discarded.
+    /// In record mode the first value queued for an app wins and later ones are dropped.
     /// </summary>
     private void SetOrRecord<T>(bool recordChanges, Guid appId, T value, Action<Guid, T> apply, IDictionary<Guid, T> pending)
     {
@@ -213,8 +212,7 @@ public class UpdateChecker : IUpdateChecker
     }
 
     /// <summary>
-    /// Same rule as SetOrRecord: each app is queued at most once, and a null collection drops the
-    /// request.
+    /// Same rule as SetOrRecord: each app is queued at most once.
     /// </summary>
     private void RemoveOrRecord(bool recordChanges, Guid appId, Action<Guid> apply, ICollection<Guid> pending)
     {
@@ -461,7 +459,7 @@ public class UpdateChecker : IUpdateChecker
         }
 
         // clients
-        this.ProcessNewApps(in serverClientsMap, out var newAppsCount, out var newAppsRecord, record, recordChanges);
+        this.ProcessNewApps(serverClientsMap, out var newAppsCount, out var newAppsRecord, record, recordChanges);
         result.NewAppsCount = newAppsCount;
         if (newAppsRecord != null)
             result.NewAppsRecord = newAppsRecord;
