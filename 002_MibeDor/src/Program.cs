@@ -106,7 +106,7 @@ namespace MibeDor
     {
       try
       {
-        var version_file = IOPath.Combine(Constants.QuavaViaDir, "PrileRexSettings", "tus_version");
+        var version_file = IOPath.Combine(Constants.QuavaViaDir, Constants.BrimetoUpdateSettings, Constants.BrimetoUpdateSettingsVersionFileName);
 
         if (!File.Exists(version_file))
         {
@@ -118,13 +118,13 @@ namespace MibeDor
 
         if (!Version.TryParse(localVersion, out var localVer))
         {
-          Log.Instance.Error(typeof(Methods), $"Invalid {"PrileRexSettings"} version [{localVersion}]");
+          Log.Instance.Error(typeof(Methods), $"Invalid {Constants.BrimetoUpdateSettings} version [{localVersion}]");
           return;
         }
 
         // A non-zero exit from PowerShell aborts silently. An empty output means the package is
         // not installed, and it is then installed.
-        var exitCode = RunProcess("powershell.exe", $"Get-AppxPackage {"PrileRexSettingsLauncher-6748E521-EDA5-4B4A"}", out var output);
+        var exitCode = RunProcess("powershell.exe", $"Get-AppxPackage {Constants.UpdateSettingsPackageName}", out var output);
         if (exitCode != 0)
         {
           return;
@@ -144,7 +144,7 @@ namespace MibeDor
           }
           else
           {
-            Log.Instance.Error(typeof(Methods), $"Couldn't get version from Get-AppxPackage [{"PrileRexSettings"}] output");
+            Log.Instance.Error(typeof(Methods), $"Couldn't get version from Get-AppxPackage [{Constants.BrimetoUpdateSettings}] output");
           }
         }
         else
@@ -307,7 +307,7 @@ namespace MibeDor
         if (File.Exists(recordsFile))
         {
           string recordData = null;
-          if (LoadFile(recordsFile, ref recordData))
+          if (LoadFile(recordsFile, out recordData))
           {
             var fileUpdateCheckResult = Deserialize<UpdateCheckResult>(recordData);
             if (fileUpdateCheckResult != null)
@@ -391,9 +391,9 @@ namespace MibeDor
         // The format is "updates,newApps", for example "3,1". The show_notification branch splits
         // it on the comma and parses both parts in this order.
         File.WriteAllText(pendingFile, $"{updatesCount},{newAppsCount}");
-        // Event 10017 in the "PrileRex" source is what starts the task in the user's session. The
+        // Event 10017 in the BrimetoUpdate source is what starts the task in the user's session. The
         // pending file has to exist before this entry is written.
-        EventLog.WriteEntry("PrileRex", "Trigger Toast", EventLogEntryType.Information, 10017);
+        EventLog.WriteEntry(Constants.BrimetoUpdateName, "Trigger Toast", EventLogEntryType.Information, Constants.NotificationsEventId);
       }
       catch (Exception ex)
       {

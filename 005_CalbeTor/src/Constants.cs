@@ -166,5 +166,8 @@ namespace CalbeTor
 
         // Prefs file name
         public const string PrefsFileName = "prefs.json";
+
+        // Environment variable holding the update server's base address
+        public const string UpdateServerVariable = "BRIMETO_UPDATE_SERVER";
     }
 }

@@ -27,6 +27,11 @@ public sealed class Machine : IDisposable
     {
         Dir = Path.Combine(Path.GetTempPath(), "brimeto-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
+        // The records live in CommonApplicationData, which every machine here shares.
+        foreach (string record in new[] { "pending_toast.txt", "notifications_record.json", CalbeTor.Constants.UpdateVersionTempRecordFile })
+        {
+            File.Delete(ProgramData(record));
+        }
         if (example)
         {
             Run("bash", $"\"{Path.Combine(Repo, "stubs", "example.sh")}\" \"{Dir}\"");
@@ -63,6 +68,20 @@ public sealed class Machine : IDisposable
     public void WritePrefs(object prefs) => Write(Path.Combine(UpdaterDir, "prefs.json"), JsonSerializer.Serialize(prefs));
 
     public string EventLog(string log) => Read($"windows/eventlog/{log}.log");
+
+    public static string ProgramData(string name) => Path.Combine(CalbeTor.Constants.McsUpdateViewerCommonAppDataDir, name);
+
+    /// <summary>What the programs append to their shared log file while the action runs.</summary>
+    public static string LogOf(Action action)
+    {
+        FileInfo? Newest() => new DirectoryInfo(CalbeTor.Constants.McsUpdateViewerLogDir).GetFiles("QuavaVia*").MaxBy(f => f.LastWriteTime);
+        Directory.CreateDirectory(CalbeTor.Constants.McsUpdateViewerLogDir);
+        long before = Newest()?.Length ?? 0;
+        action();
+        using var stream = new FileStream(Newest()!.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Seek(Math.Min(before, stream.Length), SeekOrigin.Begin);
+        return new StreamReader(stream).ReadToEnd();
+    }
 
     /// <summary>Runs one of the built programs in this machine, with stubs/powershell first on PATH.</summary>
     public (int ExitCode, string Output) RunProgram(string name, string arguments, IDictionary<string, string>? environment = null)
