@@ -83,6 +83,7 @@ namespace QuavaVia
                 var accepted = OfferAcceptEula();
                 if (accepted == true)
                 {
+                    Methods.SetEulaRequired(false);
                     _registryUtils.SetAutoUpdateDefaults();
                     new HomeView().Show();
                     return;

@@ -71,7 +71,7 @@ namespace QuavaVia
                     InstallTimeSec = reg.ClientStateData.InstallTimeSec,
                     UpdateTimeSec = reg.ClientStateData.UpdateTimeSec,
                     NewVersion = newVersion,
-                    UpdatePermission = reg.UpdateManagementData.UpdatePermission == UpdatePermissionType.UserConsentRequired,
+                    UpdatePermission = reg.UpdateManagementData.UpdatePermission == UpdatePermissionType.Always,
                     Installed = true
                 };
                 appClients.Add(client);

@@ -162,9 +162,9 @@ public class SyncClientsManager
         {
             if (appClientsMap.TryGetValue(updateManagementData.AppId, out var appClient))
             {
-                // The second argument is true only when the update permission is Undefined.
+                // The second argument is true only when the update permission is Always.
                 appClient.SyncWithUpdateManagementData(updateManagementData.NewVersion,
-                    updateManagementData.UpdatePermission == UpdatePermissionType.Undefined);
+                    updateManagementData.UpdatePermission == UpdatePermissionType.Always);
             }
         }
     }

@@ -82,7 +82,7 @@ public class Updater: IUpdater
 
     /// <summary>
     /// Updates the given apps one after another. A stop request is honoured between apps. Each
-    /// app's update permission is set to Undefined during its run and restored afterwards.
+    /// app's update permission is set to Always during its run and restored afterwards.
     /// </summary>
     public async Task UpdateAsync(IDictionary<Guid, string> apps)
     {
@@ -106,7 +106,7 @@ public class Updater: IUpdater
         foreach (var app in apps)
         {
             int exitCode;
-            var updatePermission = UpdatePermissionType.Undefined;
+            var updatePermission = UpdatePermissionType.Always;
 
             try
             {
@@ -129,7 +129,7 @@ public class Updater: IUpdater
                 // The previous permission is read before it is overwritten, so line 404 can put it
                 // back.
                 updatePermission = _registryUtils.GetUpdatePermissionType(app.Key);
-                _registryUtils.SetUpdatePermissionType(app.Key, UpdatePermissionType.Undefined);
+                _registryUtils.SetUpdatePermissionType(app.Key, UpdatePermissionType.Always);
 
                 // Marks the result as failed if the process never reports back.
                 exitCode = -1;

@@ -10,7 +10,7 @@ using Updater.Models;
 
 namespace CalbeTor
 {
-    public class Methods
+    public static class Methods
     {
         #region Constants
         /// <summary>
@@ -495,7 +495,7 @@ namespace CalbeTor
         /// appKey is passed to msiexec after "/x" as a single argument, so a value containing
         /// spaces is quoted for it.
         /// </summary>
-        public static bool DoUninstall(string appKey, RegistryView registryView)
+        public static bool DoUninstall(this string appKey, RegistryView registryView)
         {
             using Process process = new();
             ProcessStartInfo info = new();
@@ -686,7 +686,7 @@ namespace CalbeTor
         /// </summary>
         /// <param name="id">The Guid of the app.</param>
         /// <returns>Update Channel if found</returns>
-        public static string? GetCohort(in Guid id)
+        public static string? GetCohort(this in Guid id)
         {
             var appData = Methods.GetUpdaterPrefsAppData(id);
 
@@ -745,7 +745,7 @@ namespace CalbeTor
         /// <c>true</c> if the update channel was successfully set and the preference file was updated; 
         /// otherwise, <c>false</c>.
         /// </returns>
-        public static bool SetUpdateChannel(in Guid id, in string updateChannel)
+        public static bool SetUpdateChannel(this in Guid id, in string updateChannel)
         {
             if (string.IsNullOrWhiteSpace(updateChannel))
             {

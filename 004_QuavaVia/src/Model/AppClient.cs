@@ -232,9 +232,8 @@ namespace QuavaVia.Model
 
                     NotifyPropertyChanged();
 
-                    // Allowing maps to Undefined rather than an explicit allow; blocking maps to
-                    // Prohibited.
-                    SetUpdatePermissionType(value ? UpdatePermissionType.Undefined : UpdatePermissionType.Prohibited);
+                    // Allowing maps to Always; blocking maps to No.
+                    SetUpdatePermissionType(value ? UpdatePermissionType.Always : UpdatePermissionType.No);
                 }
             }
         }

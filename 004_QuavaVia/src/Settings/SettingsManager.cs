@@ -106,7 +106,7 @@ namespace QuavaVia.Settings
 
         private AppSettings GetAppSettings(string file)
         {
-            if (!Methods.LoadFile(file, out var bytes))
+            if (!Methods.LoadFile(file, out byte[] bytes))
             {
                 Log.Instance.Error(GetType(), $"Couldn't load settings file {file}");
                 return null;

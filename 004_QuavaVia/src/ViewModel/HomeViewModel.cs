@@ -322,7 +322,7 @@ public class HomeViewModel : ViewModelBase
         {
             _registryUtils.SetBackupClientInstalledProp(id, true);
             _registryUtils.SetBackupClientDeletedProp(id, false);
-            _registryUtils.SetUpdatePermissionType(id, UpdatePermissionType.None);
+            _registryUtils.SetUpdatePermissionType(id, UpdatePermissionType.Always);
         }
     }
 
@@ -533,7 +533,7 @@ public class HomeViewModel : ViewModelBase
     {
         Log.Instance.Info(GetType(), "*SyncApps*");
 
-        IReadOnlyDictionary<Guid, BackupClient> backupClientsMap = _registryUtils.GetBackupClientsMap();
+        IReadOnlyDictionary<Guid, BackupClient> backupClientsMap = _registryUtils.GetBackupClientsMap().AsReadOnly();
 
         // The order matters: hidden apps and backup data are reconciled first, then clients,
         // client state and update management data are applied on top.

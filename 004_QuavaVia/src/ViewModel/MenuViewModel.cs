@@ -319,11 +319,11 @@ namespace QuavaVia.ViewModel
             // unchanged.
             if (value && !LogEventViewerAllEnabled)
             {
-                _registryUtils.SetEventLogLevel((uint)UninstallerRegValueEventLevel.WarnAndError);
+                _registryUtils.SetEventLogLevel((int)UninstallerRegValueEventLevel.WarnAndError);
             }
             else if (!value && !LogEventViewerAllEnabled)
             {
-                _registryUtils.SetEventLogLevel((uint)UninstallerRegValueEventLevel.None);
+                _registryUtils.SetEventLogLevel((int)UninstallerRegValueEventLevel.None);
             }
         }
 
@@ -338,15 +338,15 @@ namespace QuavaVia.ViewModel
             {
                 LogEventViewerWarnErrorEnabled = false;
 
-                _registryUtils.SetEventLogLevel((uint)UninstallerRegValueEventLevel.None);
+                _registryUtils.SetEventLogLevel((int)UninstallerRegValueEventLevel.None);
             }
             else if (value)
             {
-                _registryUtils.SetEventLogLevel((uint)UninstallerRegValueEventLevel.All);
+                _registryUtils.SetEventLogLevel((int)UninstallerRegValueEventLevel.All);
             }
             else
             {
-                _registryUtils.SetEventLogLevel((uint)UninstallerRegValueEventLevel.None);
+                _registryUtils.SetEventLogLevel((int)UninstallerRegValueEventLevel.None);
             }
         }
 
