@@ -28,6 +28,7 @@ public sealed class Machine : IDisposable
         Dir = Path.Combine(Path.GetTempPath(), "brimeto-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
         // The records live in CommonApplicationData, which every machine here shares.
+        Directory.CreateDirectory(CalbeTor.Constants.McsUpdateViewerCommonAppDataDir);
         foreach (string record in new[] { "pending_toast.txt", "notifications_record.json", CalbeTor.Constants.UpdateVersionTempRecordFile })
         {
             File.Delete(ProgramData(record));
