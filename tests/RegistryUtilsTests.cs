@@ -9,7 +9,6 @@ namespace Tests;
 [Collection(nameof(Machine))]
 public sealed class RegistryUtilsTests : IDisposable
 {
-    private const string Update = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Brimeto\Update";
     private static readonly Guid Id = Guid.Parse(Machine.AppId);
 
     private readonly Machine _machine = new Machine().Enter();
@@ -42,7 +41,7 @@ public sealed class RegistryUtilsTests : IDisposable
     [Fact]
     public void VerifyNewVersionKeepsOnlyAVersionNewerThanTheInstalledOne()
     {
-        _machine.WriteRegistry(new Dictionary<string, object> { [$@"{Update}\Clients\{Machine.AppId}"] = new { pv = "2.3.0.0" } });
+        _machine.WriteRegistry(new Dictionary<string, object> { [$@"{Machine.UpdateKey}\Clients\{Machine.AppId}"] = new { pv = "2.3.0.0" } });
 
         _registryUtils.SetNewVersion(Id, new Version(2, 4));
         _registryUtils.VerifyNewVersion(Id);

@@ -14,7 +14,6 @@ namespace Tests;
 [Collection(nameof(Machine))]
 public sealed class UpdateCheckerTests : IDisposable
 {
-    private const string Update = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Brimeto\Update";
     private static readonly Guid A = Guid.Parse("{11111111-1111-1111-1111-111111111111}");
     private static readonly Guid S = Guid.Parse("{22222222-2222-2222-2222-222222222222}");
     private static readonly Guid G = Guid.Parse("{33333333-3333-3333-3333-333333333333}");
@@ -30,14 +29,14 @@ public sealed class UpdateCheckerTests : IDisposable
     {
         _machine.WriteRegistry(new Dictionary<string, object>
         {
-            [$@"{Update}\Clients\{A:B}"] = new { name = "A", pv = "1.9.0.0" },
-            [$@"{Update}\Clients\{System:B}"] = new { name = "Viewer", pv = "1.0.0.0" },
-            [$@"{Update}\Clients\{S:B}"] = new { name = "S", pv = "2.0.0.0" },
-            [$@"{Update}\UpdateManagement\{S:B}"] = new { NewVersion = "2.0.0.0" },
-            [$@"{Update}\Clients\{G:B}"] = new { name = "G", pv = "1.0.0.0" },
-            [$@"{Update}\UpdateManagement\{G:B}"] = new { NewVersion = "1.5.0.0" },
-            [$@"{Update}\Backup\{D:B}"] = new { Name = "D", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "1.0.0.0" },
-            [$@"{Update}\Backup\{X:B}"] = new { Name = "X", Installed = 1, HasBeenDeleted = 1 }
+            [$@"{Machine.UpdateKey}\Clients\{A:B}"] = new { name = "A", pv = "1.9.0.0" },
+            [$@"{Machine.UpdateKey}\Clients\{System:B}"] = new { name = "Viewer", pv = "1.0.0.0" },
+            [$@"{Machine.UpdateKey}\Clients\{S:B}"] = new { name = "S", pv = "2.0.0.0" },
+            [$@"{Machine.UpdateKey}\UpdateManagement\{S:B}"] = new { NewVersion = "2.0.0.0" },
+            [$@"{Machine.UpdateKey}\Clients\{G:B}"] = new { name = "G", pv = "1.0.0.0" },
+            [$@"{Machine.UpdateKey}\UpdateManagement\{G:B}"] = new { NewVersion = "1.5.0.0" },
+            [$@"{Machine.UpdateKey}\Backup\{D:B}"] = new { Name = "D", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "1.0.0.0" },
+            [$@"{Machine.UpdateKey}\Backup\{X:B}"] = new { Name = "X", Installed = 1, HasBeenDeleted = 1 }
         });
         _machine.WritePrefs(new { updateclientdata = new { apps = new Dictionary<string, object>
         {

@@ -15,7 +15,6 @@ namespace Tests;
 [Collection(nameof(Machine))]
 public sealed class ViewerTests : IDisposable
 {
-    private const string Update = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Brimeto\Update";
     private static readonly Guid A = Guid.Parse("{11111111-1111-1111-1111-111111111111}");
     private static readonly Guid B = Guid.Parse("{22222222-2222-2222-2222-222222222222}");
     private static readonly Guid N = Guid.Parse("{44444444-4444-4444-4444-444444444444}");
@@ -28,13 +27,13 @@ public sealed class ViewerTests : IDisposable
     {
         _machine.WriteRegistry(new Dictionary<string, object>
         {
-            [$@"{Update}\Clients\{A:B}"] = new { name = "A", pv = "1.0.0.0" },
-            [$@"{Update}\UpdateManagement\{A:B}"] = new { NewVersion = "1.0.0.0", UpdatePermission = 2 },
-            [$@"{Update}\ClientState\{A:B}"] = new { InstallTime = 86400 },
-            [$@"{Update}\Clients\{B:B}"] = new { name = "B", pv = "1.0.0.0" },
-            [$@"{Update}\Backup\{B:B}"] = new { Name = "B", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "2.0.0.0" },
-            [$@"{Update}\Backup\{N:B}"] = new { Name = "N", Installed = 1, HasBeenDeleted = 1, LatestKnownVersion = "3.0.0.0" },
-            [$@"{Update}\Backup\{D:B}"] = new { Name = "D", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "1.0.0.0" }
+            [$@"{Machine.UpdateKey}\Clients\{A:B}"] = new { name = "A", pv = "1.0.0.0" },
+            [$@"{Machine.UpdateKey}\UpdateManagement\{A:B}"] = new { NewVersion = "1.0.0.0", UpdatePermission = 2 },
+            [$@"{Machine.UpdateKey}\ClientState\{A:B}"] = new { InstallTime = 86400 },
+            [$@"{Machine.UpdateKey}\Clients\{B:B}"] = new { name = "B", pv = "1.0.0.0" },
+            [$@"{Machine.UpdateKey}\Backup\{B:B}"] = new { Name = "B", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "2.0.0.0" },
+            [$@"{Machine.UpdateKey}\Backup\{N:B}"] = new { Name = "N", Installed = 1, HasBeenDeleted = 1, LatestKnownVersion = "3.0.0.0" },
+            [$@"{Machine.UpdateKey}\Backup\{D:B}"] = new { Name = "D", Installed = 0, HasBeenDeleted = 1, LatestKnownVersion = "1.0.0.0" }
         });
     }
 

@@ -199,7 +199,7 @@ internal sealed class RegistryData
 
     /// <summary>A hive's root always exists; any other key when it or a key under it is listed.</summary>
     public bool Exists(string path)
-        => !path.Contains('\\') || _keys.Keys.Any(key => key.Equals(path, s_ignoreCase) || key.StartsWith(path + "\\", s_ignoreCase));
+        => !path.Contains('\\') || _keys.Keys.Any(key => InTree(key, path));
 
     public Dictionary<string, object> Values(string path) => _keys.GetValueOrDefault(path);
 
@@ -230,7 +230,7 @@ internal sealed class RegistryData
     {
         string parent = StoredCase(path[..path.LastIndexOf('\\')]);
 
-        foreach (string key in _keys.Keys.Where(key => key.Equals(path, s_ignoreCase) || key.StartsWith(path + "\\", s_ignoreCase)).ToList())
+        foreach (string key in _keys.Keys.Where(key => InTree(key, path)).ToList())
         {
             _keys.Remove(key);
         }
@@ -243,7 +243,7 @@ internal sealed class RegistryData
 
     /// <summary>The key and everything under it as JSON text, to tell whether a subtree changed.</summary>
     public string Snapshot(string path)
-        => ToJson(_keys.Where(pair => pair.Key.Equals(path, s_ignoreCase) || pair.Key.StartsWith(path + "\\", s_ignoreCase)));
+        => ToJson(_keys.Where(pair => InTree(pair.Key, path)));
 
     public string ToJson() => ToJson(_keys);
 
@@ -277,6 +277,10 @@ internal sealed class RegistryData
 
         return data;
     }
+
+    /// <summary>Whether the key is the key at path or one under it.</summary>
+    private static bool InTree(string key, string path)
+        => key.Equals(path, s_ignoreCase) || key.StartsWith(path + "\\", s_ignoreCase);
 
     private string StoredCase(string path)
     {

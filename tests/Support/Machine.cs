@@ -20,6 +20,7 @@ public sealed class Machine : IDisposable
     public static readonly string Programs = AppContext.BaseDirectory;
     public static readonly string PowerShell = Path.Combine(Repo, "stubs", "powershell", "powershell.exe");
     public static readonly string AppId = "{5C3E6A47-2D0B-4C1E-9F1A-2B7D4E8A9C11}";
+    public const string UpdateKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Brimeto\Update";
 
     private readonly string _previousDirectory = Environment.CurrentDirectory;
 
