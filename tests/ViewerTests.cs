@@ -85,6 +85,21 @@ public sealed class ViewerTests : IDisposable
     }
 
     [Fact]
+    public void SyncDeletedHiddenAppsPrunesTheHiddenStoreAndAddsNoNewApp()
+    {
+        var gone = Guid.Parse("{66666666-6666-6666-6666-666666666666}");
+        var hidden = new Dictionary<Guid, AppClient>
+        {
+            [D] = new() { AppId = D, Name = "D", HasBeenDeleted = true },
+            [gone] = new() { AppId = gone, Name = "gone", HasBeenDeleted = true }
+        };
+
+        new SyncClientsManager(_registryUtils).SyncDeletedHiddenApps(hidden, _registryUtils.GetBackupClientsMap().AsReadOnly());
+
+        Assert.Equal([D], hidden.Keys);
+    }
+
+    [Fact]
     public void SyncActualClientsWithLookupUpdatesRemovesAndAddsInOneChangeEach()
     {
         var kept = new AppClient { AppId = A, Name = "A" };

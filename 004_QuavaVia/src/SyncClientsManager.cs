@@ -170,8 +170,9 @@ public class SyncClientsManager
     }
 
     /// <summary>
-    /// An empty or null map is skipped before the full backup sync runs. A null backup map is
-    /// handled inside that sync.
+    /// An empty or null map is skipped. The hidden entries are only pruned and refreshed from the
+    /// backup records; new apps are not added here, so they stay in the shown list only. A null
+    /// backup map does nothing.
     /// </summary>
     public void SyncDeletedHiddenApps(IDictionary<Guid, AppClient> deletedHiddenApps,
         IReadOnlyDictionary<Guid, BackupClient> backupClientsMap)
@@ -182,7 +183,7 @@ public class SyncClientsManager
             return;
         }
 
-        SyncWithBackupClients(deletedHiddenApps, backupClientsMap);
+        SyncAppsWithBackupClients(deletedHiddenApps, backupClientsMap);
     }
 
     /// <summary>

@@ -160,6 +160,7 @@ public class Updater: IUpdater
         UpdateClientStateChanged?.Invoke(false);
         UpdateStateChanged?.Invoke(false);
         _multipleUpdates = false;
+        _stoppingUpdate = false;
     }
 
     /// <summary>
