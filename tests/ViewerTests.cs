@@ -120,6 +120,28 @@ public sealed class ViewerTests : IDisposable
     }
 
     [Fact]
+    public async Task UpdateRunsTheUpdaterAndAStopAfterTheRunFindsNothingToKill()
+    {
+        _machine.WritePrefs(new { active_version = "1.0" });
+        string updaterExe = Path.Combine(_machine.UpdaterDir, "1.0", "updater.exe");
+        _machine.Write(updaterExe, "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(updaterExe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var updater = new QuavaVia.Updater(_registryUtils);
+
+        await updater.UpdateAsync(new Dictionary<Guid, string> { [A] = "A" });
+        updater.StopUpdate();
+
+        Assert.NotEqual(0, _registryUtils.GetClientStateData(A).UpdateTimeSec);
+    }
+
+    [Fact]
+    public void ACommandWithAPredicateCanExecuteOnlyWhenThePredicateAllows()
+    {
+        Assert.False(new MyICommand(() => { }, () => false).CanExecute(null));
+        Assert.True(new MyICommand(() => { }).CanExecute(null));
+    }
+
+    [Fact]
     public void SettingsStartFromDefaultsWhenTheFileIsMissingOrEmptyAndSaveKeepsThem()
     {
         string file = _machine["settings/settings.json"];

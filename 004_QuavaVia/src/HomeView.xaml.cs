@@ -129,14 +129,14 @@ namespace QuavaVia
         _generalSettings.Maximized = false;
       }
 
-      // ActualWidth and ActualHeight are the rendered size. Values equal to the baseline leave the
-      // stored setting untouched.
-      if (_windowWidthAtStart != ActualWidth)
+      // ActualWidth and ActualHeight are the rendered size. Values equal to the baseline, or the
+      // screen size of a maximized window, leave the stored setting untouched.
+      if (WindowState != WindowState.Maximized && _windowWidthAtStart != ActualWidth)
       {
         _generalSettings.WindowWidth = ActualWidth;
       }
 
-      if (_windowHeightAtStart != ActualHeight)
+      if (WindowState != WindowState.Maximized && _windowHeightAtStart != ActualHeight)
       {
         _generalSettings.WindowHeight = ActualHeight;
       }
@@ -273,8 +273,16 @@ namespace QuavaVia
       _listScrollViewer = GetScrollViewer(ItemList);
       if (_listScrollViewer == null) return;
 
-      // Sometimes we want to click on the scrollbar
-      if (e.OriginalSource is ScrollBar) return;
+      // Sometimes we want to click on the scrollbar. A press on any of its parts, such as the
+      // thumb, leaves no scroll viewer, so the move handler does not drag-scroll.
+      for (var source = e.OriginalSource as Visual; source != null; source = VisualTreeHelper.GetParent(source) as Visual)
+      {
+        if (source is ScrollBar)
+        {
+          _listScrollViewer = null;
+          return;
+        }
+      }
 
       // Positions are taken relative to the window so they stay comparable while the list holds
       // mouse capture.

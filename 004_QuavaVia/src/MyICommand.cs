@@ -83,12 +83,12 @@ namespace QuavaVia
         }
 
         /// <summary>
-        /// The predicate is never called: a command with only a predicate, or with both, always
-        /// reports it can execute.
+        /// With a predicate set, its result is returned. Without a predicate, the result depends
+        /// only on whether an execute delegate exists.
         /// </summary>
         public bool CanExecute(object parameter)
         {
-            return _targetCanExecuteMethod is not null || _targetExecuteMethod is not null;
+            return _targetCanExecuteMethod?.Invoke() ?? _targetExecuteMethod is not null;
         }
 
         public void Execute(object parameter)

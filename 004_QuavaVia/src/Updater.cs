@@ -176,9 +176,17 @@ public class Updater: IUpdater
 
         Log.Instance.Info(typeof(Updater), "Stopping update...");
 
-        if (_updateProcess != null && !_updateProcess.HasExited)
+        // The last updater process is disposed once its run ends. Asking it then throws, and there
+        // is nothing left to kill.
+        try
         {
-            _updateProcess.Kill();
+            if (_updateProcess != null && !_updateProcess.HasExited)
+            {
+                _updateProcess.Kill();
+            }
+        }
+        catch (InvalidOperationException)
+        {
         }
     }
 

@@ -79,12 +79,13 @@ namespace QuavaVia.Model
                     }
 
                     // Only a version strictly above Version is kept. With Version 1.2.0, value 1.3
-                    // is stored while 1.1 or an unparsable string becomes null. Version itself
-                    // must parse, or the constructor throws.
+                    // is stored while 1.1 or an unparsable string becomes null, as does any value
+                    // while Version itself does not parse.
                     if (!string.IsNullOrEmpty(value)
                         && !string.IsNullOrEmpty(Version)
                         && System.Version.TryParse(value, out System.Version tmpNewVersion)
-                        && tmpNewVersion.CompareTo(new System.Version(Version)) > 0)
+                        && System.Version.TryParse(Version, out System.Version installedVersion)
+                        && tmpNewVersion.CompareTo(installedVersion) > 0)
                     {
                         _newVersion = value;
                     }
