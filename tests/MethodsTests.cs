@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using CalbeTor;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests;
@@ -83,6 +84,23 @@ public sealed class MethodsTests : IDisposable
         Methods.ClearOrphanAppPropsFromPrefs(App);
 
         Assert.Equal("{\"ap\":\"alpha\"}", Apps[App.ToString("B").ToLowerInvariant()]!.ToJsonString());
+    }
+
+    [Fact]
+    public void DoUninstallReportsAnUninstallerStillRunningAfterThirtySecondsAsFailed()
+    {
+        _machine.Write("bin/msiexec.exe", "#!/bin/sh\nsleep 32\n");
+        File.SetUnixFileMode(_machine["bin/msiexec.exe"], UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", _machine["bin"] + ":" + path);
+        try
+        {
+            Assert.False("AudioX64".DoUninstall(RegistryView.Registry64));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Fact]

@@ -30,6 +30,10 @@ public sealed class RegistryUtilsTests : IDisposable
         Assert.False(client.HasBeenDeleted);
         Assert.Equal(new Version(2, 0, 5, 0), client.LatestKnownVersion);
 
+        Assert.True(_registryUtils.AddBackupClient(new BackupClient { AppId = Id, Installed = false }, true));
+        client = _registryUtils.GetBackupClientsMap()[Id];
+        Assert.Equal(("Audio", false), (client.Name, client.Installed));
+
         _registryUtils.SetBackupClientDeleted(Id);
 
         client = _registryUtils.GetBackupClientsMap()[Id];

@@ -146,8 +146,9 @@ namespace CalbeTor
                     return true;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Instance.Error(typeof(Methods), e.Message, e);
             }
             return false;
         }
@@ -511,8 +512,14 @@ namespace CalbeTor
             Log.Instance.Info(typeof(Methods), string.Format("Starting [{0}] with [{1}]", process.StartInfo.FileName, arguments));
 
             process.Start();
-            // The wait is capped at 30 seconds.
-            process.WaitForExit(30000); // wait for 30 secs
+            // The wait is capped at 30 seconds; an uninstaller still running then is reported as
+            // failed.
+            if (!process.WaitForExit(30000)) // wait for 30 secs
+            {
+                Log.Instance.Error(typeof(Methods), string.Format("[{0}] with [{1}] did not exit within 30 seconds",
+                    process.StartInfo.FileName, arguments));
+                return false;
+            }
 
             if (process.ExitCode == 0)
             {

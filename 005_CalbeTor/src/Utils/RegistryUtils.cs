@@ -260,13 +260,14 @@ public class RegistryUtils : IRegistryUtils
             using (RegistryKey existingBackupKey =
                    GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                // The key opened here is disposed by the using statement. A key created below is
-                // not covered by it.
+                // The key opened here is disposed by the using statement, and a key created here
+                // by the using declaration of createdBackupKey.
                 RegistryKey backupKey = existingBackupKey;
+                using RegistryKey createdBackupKey = backupKey == null ? localMachine.CreateSubKey(c_BackupKey) : null;
 
                 if (backupKey == null)
                 {
-                    backupKey = localMachine.CreateSubKey(c_BackupKey);
+                    backupKey = createdBackupKey;
 
                     if (backupKey == null)
                     {
@@ -1181,10 +1182,11 @@ public class RegistryUtils : IRegistryUtils
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey updateKey =
                    localMachine.OpenSubKey(c_UpdateKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (RegistryKey clientsKey = localMachine.OpenSubKey(c_ClientsKey))
             {
                 // LastChecked is removed only when the Clients key exists as well as the Update
                 // key.
-                if (updateKey == null || localMachine.OpenSubKey(c_ClientsKey) == null)
+                if (updateKey == null || clientsKey == null)
                 {
                     return;
                 }
@@ -1548,9 +1550,9 @@ public class RegistryUtils : IRegistryUtils
             if (IsKeyValueUpdated(client, "Name", RegistryValueKind.String,
                     out object nameVal))
             {
-                // Name is rewritten only when it differs. A null Name with no stored value writes
-                // nothing, because RegistryKey.SetValue rejects null.
-                if (nameVal.ToString() != backupClient.Name)
+                // Name is rewritten only when it differs. A null Name writes nothing and keeps a
+                // stored one, because RegistryKey.SetValue rejects null.
+                if (backupClient.Name != null && nameVal.ToString() != backupClient.Name)
                 {
                     client.SetValue("Name", backupClient.Name);
                 }
@@ -1577,7 +1579,7 @@ public class RegistryUtils : IRegistryUtils
     {
         try
         {
-            RegistryKey newClient = client.CreateSubKey(backupClient.AppId.ToString("B"));
+            using RegistryKey newClient = client.CreateSubKey(backupClient.AppId.ToString("B"));
 
             if (newClient == null)
             {

@@ -53,13 +53,14 @@ public class UpdateChecker : IUpdateChecker
 
             // For a new app, AddBackupClient has just put a record into backupClients. Looking it
             // up again lets an uninstalled new app be counted below. Existing records keep the
-            // state they had before this pass, because only the store or the record is changed.
+            // state they had before this pass, because only the store or the record is changed,
+            // so an app installed here is never counted as new, whatever its record says.
             if (backupClient == null)
             {
                 backupClients.TryGetValue(serverClient.AppId, out backupClient);
             }
 
-            if (backupClient == null || backupClient.Installed || backupClient.HasBeenDeleted)
+            if (backupClient == null || backupClient.Installed || backupClient.HasBeenDeleted || appClientsIds.Contains(serverClient.AppId))
                 continue;
 
             newAppsLog.Append($"{Environment.NewLine} * [{backupClient.Name} [{backupClient.LatestKnownVersion}] {backupClient.AppId:B} ({serverClient.Cohort})]");

@@ -114,6 +114,7 @@ public class WmiRegistryEventListener : IDisposable
     
     public void Dispose()
     {
+        Stop();
         _eventWatcher?.Dispose();
     }
 }
