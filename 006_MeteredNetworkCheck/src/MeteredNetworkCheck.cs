@@ -70,10 +70,11 @@ namespace MeteredNetworkCheck
                     process.Start();
 
                     // Read output and wait for completion
+                    // Standard error is read in the background while standard output is read to
+                    // the end, so a script that writes a lot to standard error cannot stall both
+                    // processes.
+                    var error = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    // Standard output is read to the end before standard error, so a script that
-                    // writes a lot to standard error can stall both processes.
-                    string error = process.StandardError.ReadToEnd();
                     process.WaitForExit();
 
                     // Check exit code
