@@ -13,7 +13,7 @@ settings="$viewer/BrimetoUpdateSettings"
 updater="$dir/C:\\Program Files (x86)\\/Brimeto/BrimetoUpdater"
 mkdir -p "$settings/Dependencies/x64" "$updater" "$dir/windows"
 
-for program in 001_SolvaTor/SolvaTor 002_MibeDor/BrimetoUpdate 006_MeteredNetworkCheck/MeteredNetworkCheck; do
+for program in SolvaTor/SolvaTor MibeDor/BrimetoUpdate MeteredNetworkCheck/MeteredNetworkCheck; do
     ln -sf "$repo/${program%/*}/bin/$config/net10.0/${program#*/}" "$viewer/${program#*/}.exe"
 done
 
