@@ -575,7 +575,7 @@ namespace CalbeTor
             return false;
         }
 
-        public static void WriteFileFromStream(Stream stream, string _tempLicenseFilePath)
+        public static void WriteFileFromStream(Stream stream, string filePath)
         {
             try
             {
@@ -583,7 +583,7 @@ namespace CalbeTor
                 // default and written back as UTF-8.
                 using var streamReader = new StreamReader(stream);
                 var fileContent = streamReader.ReadToEnd();
-                File.WriteAllText(_tempLicenseFilePath, fileContent);
+                File.WriteAllText(filePath, fileContent);
             }
             catch (Exception e)
             {                

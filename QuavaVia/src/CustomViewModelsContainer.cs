@@ -12,7 +12,7 @@ namespace QuavaVia
         /// Stores at most one view model of each concrete type and returns false for a duplicate
         /// type. The list is created on first add, so GetViewModels returns null before any add.
         /// </summary>
-        public bool AddViewNodel(ViewModelBase viewModel)
+        public bool AddViewModel(ViewModelBase viewModel)
         {
             _viewModels ??= new ObservableCollection<ViewModelBase>();
 

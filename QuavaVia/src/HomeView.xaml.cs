@@ -34,10 +34,10 @@ namespace QuavaVia
       _viewModel.ViewerRestartPrompt += OnViewModelViewerRestartPrompt;
       _viewModel.NetworkNotAvailable += OnViewModelNetworkNotAvailable;
       _viewModel.EulaNotAccepted += OnViewModelEulaNotAccepted;
-      _viewModel.MeteredConnectionNotAllowed += OnVewModelMeteredConnectionNotAllowed;
+      _viewModel.MeteredConnectionNotAllowed += OnViewModelMeteredConnectionNotAllowed;
       // The event gets a void-returning handler, so whoever raises it does not wait for the prompt
       // or the uninstall.
-      _viewModel.OmahaUninstallRequested += async (p) => { await OnViewModeOmahaUninstallRequestedAsync(p); } ;
+      _viewModel.OmahaUninstallRequested += async (p) => { await OnViewModelOmahaUninstallRequestedAsync(p); } ;
 
       _generalSettings = _viewModel.SettingsManager.GeneralSettings;
       // When maximized, only the stored size becomes the baseline. The Top and Left baselines stay
@@ -165,7 +165,7 @@ namespace QuavaVia
       MessageBox.Show(string.Format(TelmeVex.Resources.EulaNotAccepted, "QuavaVia", TelmeVex.Resources.LicenseAgreement), TelmeVex.Resources.Warning);
     }
 
-    private void OnVewModelMeteredConnectionNotAllowed()
+    private void OnViewModelMeteredConnectionNotAllowed()
     {
       MessageBox.Show(TelmeVex.Resources.MeteredConnectionIsNotAllowed, TelmeVex.Resources.Warning);
     }
@@ -215,23 +215,23 @@ namespace QuavaVia
       _viewModel.DeselectAll.Execute(null);
     }
 
-    private async Task OnViewModeOmahaUninstallRequestedAsync(IDictionary<Guid, string> clients)
+    private async Task OnViewModelOmahaUninstallRequestedAsync(IDictionary<Guid, string> clients)
     {
       // A null or empty dictionary shows no prompt.
       if (clients != null && clients.Count() > 0)
       {
         // Put the apps to be uninstalled in a string message
-        string uninstalPrompt = null;
+        string uninstallPrompt = null;
         foreach (var client in clients)
         {
           // Each name goes on its own line. Appending to null starts from an empty string, e.g.
           // "A" and "B" give "A\nB\n".
-          uninstalPrompt += client.Value + Environment.NewLine;
+          uninstallPrompt += client.Value + Environment.NewLine;
         }
 
         // The list is framed by blank lines. Only Yes starts the uninstall; No does nothing.
         if (MessageBox.Show(string.Format(TelmeVex.Resources.UninstallPrompt, Environment.NewLine + Environment.NewLine,
-          uninstalPrompt, Environment.NewLine + Environment.NewLine), TelmeVex.Resources.UninstallAppsTitle,
+          uninstallPrompt, Environment.NewLine + Environment.NewLine), TelmeVex.Resources.UninstallAppsTitle,
           MessageBoxButton.YesNo) == MessageBoxResult.Yes)
         {
           await _viewModel.DoOmahaUninstallAsync(clients);

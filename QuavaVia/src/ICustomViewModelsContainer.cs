@@ -17,7 +17,7 @@ namespace QuavaVia
         /// <summary>
         /// Add new ViewModel
         /// </summary>
-        bool AddViewNodel(ViewModelBase viewModel);
+        bool AddViewModel(ViewModelBase viewModel);
 
         /// <summary>
         /// Get ViewModel by type

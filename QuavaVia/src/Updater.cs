@@ -126,8 +126,8 @@ public class Updater: IUpdater
                 UpdateStatus?.Invoke(app.Value);
                 Log.Instance.Info(typeof(Updater), $"Updating [{app.Value} {app.Key:B}]");
 
-                // The previous permission is read before it is overwritten, so line 404 can put it
-                // back.
+                // The previous permission is read before it is overwritten, so the call after the
+                // try block can put it back.
                 updatePermission = _registryUtils.GetUpdatePermissionType(app.Key);
                 _registryUtils.SetUpdatePermissionType(app.Key, UpdatePermissionType.Always);
 

@@ -320,9 +320,9 @@ namespace TelmeVex {
             }
         }
         
-        public static string VersoinLabel {
+        public static string VersionLabel {
             get {
-                return ResourceManager.GetString("VersoinLabel", resourceCulture);
+                return ResourceManager.GetString("VersionLabel", resourceCulture);
             }
         }
         

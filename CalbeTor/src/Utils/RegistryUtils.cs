@@ -22,7 +22,7 @@ public class RegistryUtils : IRegistryUtils
     private const string c_LegacyPoliciesKey = "Software\\\\Policies\\\\Brimeto\\\\Update";
     private const string c_UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
 
-    private readonly object m_object = new object();
+    private readonly object m_writeLock = new object();
 
     #region IRegistryUtils implementation
 
@@ -53,7 +53,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientsKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientsKey == null)
                 {
@@ -89,7 +89,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientsKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientsKey == null)
                 {
@@ -124,7 +124,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientsKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientsKey == null)
                 {
@@ -162,7 +162,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey backupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (backupKey == null)
                 {
@@ -174,7 +174,7 @@ public class RegistryUtils : IRegistryUtils
                 foreach (string subKeyName in GetSubKeyNames(backupKey))
                 {
                     using (RegistryKey clientKey =
-                           GetSubKeyReadOnly(backupKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
+                           GetSubKey(backupKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
                     {
                         if (clientKey == null)
                         {
@@ -200,7 +200,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey backupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (backupKey == null)
                 {
@@ -217,7 +217,7 @@ public class RegistryUtils : IRegistryUtils
                     }
 
                     using (RegistryKey clientKey =
-                           GetSubKeyReadOnly(backupKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
+                           GetSubKey(backupKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
                     {
                         if (clientKey == null)
                         {
@@ -258,7 +258,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey existingBackupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // The key opened here is disposed by the using statement, and a key created here
                 // by the using declaration of createdBackupKey.
@@ -292,7 +292,7 @@ public class RegistryUtils : IRegistryUtils
                             return true;
                         }
 
-                        using (RegistryKey clientKey = GetSubKeyReadOnly(backupKey, existingKeyName,
+                        using (RegistryKey clientKey = GetSubKey(backupKey, existingKeyName,
                                    RegistryKeyPermissionCheck.ReadWriteSubTree))
                         {
                             // An update rewrites Name, Installed and HasBeenDeleted but leaves
@@ -314,7 +314,7 @@ public class RegistryUtils : IRegistryUtils
     public void SetBackupClientLatestVersionProp(Guid id, string version)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key != null)
@@ -340,7 +340,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey backupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (backupKey == null)
                 {
@@ -365,7 +365,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey backupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (backupKey == null)
                 {
@@ -393,7 +393,7 @@ public class RegistryUtils : IRegistryUtils
     public void SetBackupClientInstalledProp(Guid id, bool value)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key != null)
@@ -418,7 +418,7 @@ public class RegistryUtils : IRegistryUtils
     public void SetBackupClientDeletedProp(Guid id, bool value)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_BackupKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key != null)
@@ -462,7 +462,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientStateKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientStateKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientStateKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientStateKey == null)
                 {
@@ -503,7 +503,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientStateKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientStateKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientStateKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientStateKey == null)
                 {
@@ -541,7 +541,7 @@ public class RegistryUtils : IRegistryUtils
         };
 
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_ClientStateKey + "\\\\" + id.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_ClientStateKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (key == null)
@@ -573,7 +573,7 @@ public class RegistryUtils : IRegistryUtils
         };
 
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine,
+            using (RegistryKey key = GetSubKey(localMachine,
                        c_UpdateManagementKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadSubTree))
             {
@@ -596,7 +596,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey updateManagementKey =
-                   GetSubKeyReadOnly(localMachine, c_UpdateManagementKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_UpdateManagementKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (updateManagementKey == null)
                 {
@@ -647,7 +647,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey updateManagementKey =
-                   GetSubKeyReadOnly(localMachine, c_UpdateManagementKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_UpdateManagementKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (updateManagementKey == null)
                 {
@@ -690,8 +690,8 @@ public class RegistryUtils : IRegistryUtils
     /// </summary>
     public string GetAppVersion(Guid id)
     {
-        using (RegistryKey currentUserKey = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(currentUserKey,
+        using (RegistryKey localMachine = GetLocalMachine())
+            using (RegistryKey key = GetSubKey(localMachine,
                        $"{c_ClientsKey}\\{id.ToString("B")}",
                        RegistryKeyPermissionCheck.ReadSubTree))
             {
@@ -718,7 +718,7 @@ public class RegistryUtils : IRegistryUtils
     public bool IsAppInstalled(Guid appId)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_ClientsKey + "\\" + appId.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_ClientsKey + "\\" + appId.ToString("B"),
                        RegistryKeyPermissionCheck.ReadSubTree))
             {
                 return key != null;
@@ -734,7 +734,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, keyPath, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, keyPath, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (key == null)
                 {
@@ -762,7 +762,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // A missing per-app key is created before the permission is written. Creation
                 // failures inside CreateSubKey are logged and rethrown.
@@ -799,7 +799,7 @@ public class RegistryUtils : IRegistryUtils
             DeleteAppRelatedRegistryKeys(localMachine, id);
 
             using (RegistryKey backupKey =
-                   GetSubKeyReadOnly(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_BackupKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (backupKey != null)
                 {
@@ -830,7 +830,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // The key is created on demand. If CreateSubKey returns null, the null key reaches
                 // SetValue, which catches the failure and returns false.
@@ -906,7 +906,7 @@ public class RegistryUtils : IRegistryUtils
     public void VerifyNewVersion(Guid id)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine,
+            using (RegistryKey key = GetSubKey(localMachine,
                        c_UpdateManagementKey + "\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
@@ -928,7 +928,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key == null)
                 {
@@ -956,7 +956,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key == null)
                 {
@@ -979,7 +979,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key == null)
                 {
@@ -1002,7 +1002,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (key == null)
                 {
@@ -1032,7 +1032,7 @@ public class RegistryUtils : IRegistryUtils
         {
             using (RegistryKey localMachine = GetLocalMachine())
                 using (RegistryKey key =
-                       GetSubKeyReadOnly(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadSubTree))
+                       GetSubKey(localMachine, c_UpdateDevKey, RegistryKeyPermissionCheck.ReadSubTree))
                 {
                     if (key == null)
                     {
@@ -1062,7 +1062,7 @@ public class RegistryUtils : IRegistryUtils
 
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key == null)
                 {
@@ -1092,7 +1092,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (key == null)
                 {
@@ -1122,7 +1122,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
         {
-            using (RegistryKey policiesKey = GetSubKeyReadOnly(localMachine, c_LegacyPoliciesKey,
+            using (RegistryKey policiesKey = GetSubKey(localMachine, c_LegacyPoliciesKey,
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (policiesKey != null)
@@ -1144,7 +1144,7 @@ public class RegistryUtils : IRegistryUtils
             }
 
             using (RegistryKey updateKey =
-                   GetSubKeyReadOnly(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(localMachine, c_UpdateKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 const string EulaValueName = "TuvEulaAccepted";
 
@@ -1163,7 +1163,7 @@ public class RegistryUtils : IRegistryUtils
     public void WriteUpdateTime(Guid id, int time)
     {
         using (RegistryKey localMachine = GetLocalMachine())
-            using (RegistryKey key = GetSubKeyReadOnly(localMachine, c_ClientStateKey + "\\\\" + id.ToString("B"),
+            using (RegistryKey key = GetSubKey(localMachine, c_ClientStateKey + "\\\\" + id.ToString("B"),
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if (key == null)
@@ -1206,7 +1206,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey clientsKey =
-                   GetSubKeyReadOnly(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
+                   GetSubKey(localMachine, c_ClientsKey, RegistryKeyPermissionCheck.ReadSubTree))
             {
                 if (clientsKey == null)
                 {
@@ -1232,7 +1232,7 @@ public class RegistryUtils : IRegistryUtils
                     string keyPath = c_UpdateManagementKey + "\\" + subKeyName;
 
                     using (RegistryKey key =
-                           GetSubKeyReadOnly(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                           GetSubKey(localMachine, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
                     {
                         if (key == null)
                         {
@@ -1257,7 +1257,7 @@ public class RegistryUtils : IRegistryUtils
     private ClientData ReadClientData(RegistryKey clientsKey, string subKeyName, Guid id)
     {
         using (RegistryKey clientKey =
-               GetSubKeyReadOnly(clientsKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
+               GetSubKey(clientsKey, subKeyName, RegistryKeyPermissionCheck.ReadSubTree))
         {
             if (clientKey == null)
             {
@@ -1328,7 +1328,7 @@ public class RegistryUtils : IRegistryUtils
         {
             // The lock serialises writes made through this instance only. It does not guard
             // against other processes writing the same keys.
-            lock (m_object)
+            lock (m_writeLock)
             {
                 registryKey.SetValue(keyName, value);
                 Log.Instance.Info(typeof(RegistryUtils),
@@ -1345,7 +1345,7 @@ public class RegistryUtils : IRegistryUtils
     {
         try
         {
-            lock (m_object)
+            lock (m_writeLock)
             {
                 registryKey.SetValue(keyName, value);
                 return true;
@@ -1408,11 +1408,10 @@ public class RegistryUtils : IRegistryUtils
     }
 
     /// <summary>
-    /// Despite its name, this opens the key with the permission check it is given, including
-    /// ReadWriteSubTree. A missing key returns null. Any other failure, such as access denied, is
-    /// logged and rethrown.
+    /// Opens the key with the permission check it is given, including ReadWriteSubTree. A missing
+    /// key returns null. Any other failure, such as access denied, is logged and rethrown.
     /// </summary>
-    private RegistryKey GetSubKeyReadOnly(RegistryKey registryKey, string keyName,
+    private RegistryKey GetSubKey(RegistryKey registryKey, string keyName,
         RegistryKeyPermissionCheck permissionCheck)
     {
         try
@@ -1654,9 +1653,9 @@ public class RegistryUtils : IRegistryUtils
     /// </summary>
     private void SetClientNameProperty(string prefix, Guid id, string name)
     {
-        using (RegistryKey currentUserKey = GetLocalMachine())
+        using (RegistryKey localMachine = GetLocalMachine())
             using (RegistryKey key =
-                   GetSubKeyReadOnly(currentUserKey,
+                   GetSubKey(localMachine,
                        $"{prefix}\\{id.ToString("B")}",
                        RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
@@ -1674,32 +1673,28 @@ public class RegistryUtils : IRegistryUtils
                 else
                 {
                     Log.Instance.Info(typeof(RegistryUtils),
-                        $"SetClientNameProperty {id:B} Couldn't open {currentUserKey}\\\\{prefix}\\\\{id:B}");
+                        $"SetClientNameProperty {id:B} Couldn't open {localMachine}\\\\{prefix}\\\\{id:B}");
                 }
             }
     }
 
-    /// <summary>
-    /// The names are reversed relative to their meaning: oldAppVersion holds the pending NewVersion
-    /// value, and newAppVersion holds the installed version passed in.
-    /// </summary>
-    private void VerifyNewVersionIsActuallyNewer(RegistryKey key, string newAppVersion)
+    private void VerifyNewVersionIsActuallyNewer(RegistryKey key, string installedAppVersion)
     {
-        string oldAppVersion = null;
+        string pendingAppVersion = null;
 
         if (IsKeyValueUpdated(key, "NewVersion", RegistryValueKind.String,
                 out object newversion))
         {
-            oldAppVersion = newversion as string;
+            pendingAppVersion = newversion as string;
         }
 
-        // CompareTo(newV) <= 0 means the pending version equals or precedes the installed one. For
-        // example, 1.2.0 compared with 1.2.0 gives 0, so the value is removed.
-        if (Version.TryParse(oldAppVersion, out Version oldV) &&
-            Version.TryParse(newAppVersion, out Version newV))
+        // CompareTo(installedV) <= 0 means the pending version equals or precedes the installed one.
+        // For example, 1.2.0 compared with 1.2.0 gives 0, so the value is removed.
+        if (Version.TryParse(pendingAppVersion, out Version pendingV) &&
+            Version.TryParse(installedAppVersion, out Version installedV))
         {
             // The new is not newer -> remove the new version info
-            if (oldV.CompareTo(newV) <= 0)
+            if (pendingV.CompareTo(installedV) <= 0)
             {
                 key.DeleteValue("NewVersion");
             }
@@ -1713,7 +1708,7 @@ public class RegistryUtils : IRegistryUtils
     {
         using (RegistryKey key = GetLocalMachine())
             using (RegistryKey settings =
-                   GetSubKeyReadOnly(key, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                   GetSubKey(key, keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if ((settings != null) && (GetValue(settings, valueName) != null))
                 {
@@ -1723,11 +1718,11 @@ public class RegistryUtils : IRegistryUtils
     }
 
     private bool TryGetQuietUninstallStrings(RegistryKey uninstallRegistryKey, string name,
-        ref Dictionary<string, RegistryView> uninstalStrings)
+        ref Dictionary<string, RegistryView> uninstallStrings)
     {
-        if (uninstalStrings == null)
+        if (uninstallStrings == null)
         {
-            uninstalStrings = new Dictionary<string, RegistryView>();
+            uninstallStrings = new Dictionary<string, RegistryView>();
         }
 
         string[] subKeyNames = uninstallRegistryKey.GetSubKeyNames();
@@ -1748,13 +1743,13 @@ public class RegistryUtils : IRegistryUtils
                 {
                     if (!string.IsNullOrEmpty(uninstallString))
                     {
-                        uninstalStrings.Add(uninstallString, registryKey.View);
+                        uninstallStrings.Add(uninstallString, registryKey.View);
                     }
                 }
             }
         }
 
-        if (uninstalStrings.Count() > 0)
+        if (uninstallStrings.Count() > 0)
         {
             return true;
         }
@@ -1766,9 +1761,9 @@ public class RegistryUtils : IRegistryUtils
     /// Each subtree is deleted with throwOnMissingSubKey false, so removing an app that is already
     /// partly gone does not throw.
     /// </summary>
-    private void DeleteAppRelatedRegistryKeys(RegistryKey currentUserKey, Guid id)
+    private void DeleteAppRelatedRegistryKeys(RegistryKey localMachine, Guid id)
     {
-        using (RegistryKey clientsSubKey = GetSubKeyReadOnly(currentUserKey,
+        using (RegistryKey clientsSubKey = GetSubKey(localMachine,
                    c_ClientsKey,
                    RegistryKeyPermissionCheck.ReadWriteSubTree))
         {
@@ -1779,7 +1774,7 @@ public class RegistryUtils : IRegistryUtils
         }
 
 
-        using (RegistryKey registryKey = GetSubKeyReadOnly(currentUserKey,
+        using (RegistryKey registryKey = GetSubKey(localMachine,
                    c_UpdateManagementKey,
                    RegistryKeyPermissionCheck.ReadWriteSubTree))
         {
@@ -1790,7 +1785,7 @@ public class RegistryUtils : IRegistryUtils
         }
 
 
-        using (RegistryKey clientStateSubKey = GetSubKeyReadOnly(currentUserKey,
+        using (RegistryKey clientStateSubKey = GetSubKey(localMachine,
                    c_ClientStateKey,
                    RegistryKeyPermissionCheck.ReadWriteSubTree))
         {

@@ -18,7 +18,7 @@ namespace QuavaVia.View
       InitializeComponent();
       _viewModel = new AboutViewModel();
       DataContext = _viewModel;
-      OkBtn.Click += OnOkButnClicked;
+      OkBtn.Click += OnOkBtnClicked;
       Loaded += OnAboutViewLoaded;
     }
 
@@ -34,7 +34,7 @@ namespace QuavaVia.View
       _viewModel.OnViewClosing();
     }
 
-    private void OnOkButnClicked(object sender, RoutedEventArgs e)
+    private void OnOkBtnClicked(object sender, RoutedEventArgs e)
     {
       Window.GetWindow(this).Close();
     }

@@ -12,7 +12,7 @@ public class AboutViewModel : ViewModelBase
 {
     public string AppName => "QuavaVia";
 
-    public string VersionTxt => Resources.VersoinLabel;
+    public string VersionTxt => Resources.VersionLabel;
 
     public string VersionNumber => Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 

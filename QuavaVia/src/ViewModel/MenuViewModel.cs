@@ -238,7 +238,7 @@ namespace QuavaVia.ViewModel
 
             MeteredConnectionAllowed = SettingsManager.SpecialSettings.MeteredConnectionAllowed;
 
-            // Keeps _updateRuining in step with the updater so the same command can start a check
+            // Keeps _updateRunning in step with the updater so the same command can start a check
             // or stop a running one.
             _updater.DevRunUpdateCheck += OnDevRunUpdateCheck;
 
@@ -403,8 +403,8 @@ namespace QuavaVia.ViewModel
                         continue;
                     }
 
-                    var cohortHex = backupClient.AppId;
-                    var cohort = Methods.GetCohort(ref cohortHex);
+                    var appId = backupClient.AppId;
+                    var cohort = Methods.GetCohort(ref appId);
                     var channel = Methods.ResolveUpdateChannel(ref cohort, ref channels);
                     
                     // Entries with no resolvable channel or already on the system family's default
@@ -475,7 +475,7 @@ namespace QuavaVia.ViewModel
 
         private readonly IUpdater _updater;
 
-        private bool _updateRuining;
+        private bool _updateRunning;
 
         /// <summary>
         /// A second press while the check runs kills the updater processes instead of starting
@@ -483,7 +483,7 @@ namespace QuavaVia.ViewModel
         /// </summary>
         private async Task OnRunUpdateTaskCommandAsync()
         {
-            if(_updateRuining)
+            if(_updateRunning)
             {
                 Methods.TerminateUpdaterProcesses();
             }
@@ -495,7 +495,7 @@ namespace QuavaVia.ViewModel
 
         private void OnDevRunUpdateCheck(bool value)
         {
-            _updateRuining = value;
+            _updateRunning = value;
         }
 
         private void OnUninstallOmahaCommand()

@@ -42,7 +42,7 @@ public class WmiRegistryEventListener : IDisposable
 
     public bool HasStarted { get; set; }
 
-    private readonly object _object = new();
+    private readonly object _lock = new();
 
     private Action? _eventArrivedDelegate;
 
@@ -68,7 +68,7 @@ public class WmiRegistryEventListener : IDisposable
 
     public bool Start()
     {
-        lock (_object)
+        lock (_lock)
         {
             // Calling Start again while running still reports success without restarting the
             // watcher.
@@ -92,7 +92,7 @@ public class WmiRegistryEventListener : IDisposable
     
     public bool Stop()
     {
-        lock (_object)
+        lock (_lock)
         {
             if (!HasStarted) 
                 return true;
