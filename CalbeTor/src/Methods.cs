@@ -242,7 +242,7 @@ namespace CalbeTor
             // The output is the IV followed by the ciphertext, which is the layout
             // GetDecryptedString reads back. A fresh random IV is made per call, so the same text
             // and key give different bytes each time.
-            byte[]? IV, result = null;
+            byte[]? IV;
             // Create an Aes object with the specified key.
             using MemoryStream memoryStream = new();
             using Aes aes = Aes.Create();
@@ -256,10 +256,9 @@ namespace CalbeTor
             // CreateEncryptor() method to perform the stream transform.
 #pragma warning disable SYSLIB0021
             using CryptoStream cryptoStream = new CryptoStream(
-                (Stream)memoryStream,
+                memoryStream,
                 aes.CreateEncryptor(),
                 CryptoStreamMode.Write);
-            BinaryWriter encryptWriter = new BinaryWriter((Stream)cryptoStream);
             // Disposing the writer flushes it and closes cryptoStream, which writes the final
             // padded block. ToArray below must come after this block, or the output would be
             // missing its last block.
@@ -270,8 +269,7 @@ namespace CalbeTor
             }
 #pragma warning restore SYSLIB0021
             // MemoryStream.ToArray still works after the stream has been closed by the writer.
-            result = memoryStream.ToArray();
-            return result;
+            return memoryStream.ToArray();
         }
         #endregion
 
@@ -1128,8 +1126,6 @@ namespace CalbeTor
                 return false;
             }
 
-            var returnValue = true;
-
             try
             {
                 var jsonFile = JsonNode.Parse(File.ReadAllText(filePath)) as JsonObject;
@@ -1151,7 +1147,7 @@ namespace CalbeTor
                 Log.Instance.Error(typeof(Methods), "Error reading file [" + filePath + "]: " + ex.Message);
             }
 
-            return returnValue;
+            return true;
         }
 
         /// <summary>

@@ -34,9 +34,6 @@ namespace MeteredNetworkCheck
 
             try
             {
-                // Get the current assembly
-                Assembly currentAssembly = Assembly.GetExecutingAssembly();
-
                 // Define the resource name for the PowerShell script
                 string resourceName = "MeteredNetworkCheck.metered.ps1";
 

@@ -403,8 +403,7 @@ namespace MibeDor
 
     private static void WriteRecordFile(UpdateCheckResult updateCheckResult, string recordsFile)
     {
-      var recordUpdateCheckResult = Serialize(updateCheckResult);
-      File.WriteAllText(recordsFile, recordUpdateCheckResult);
+      File.WriteAllText(recordsFile, Serialize(updateCheckResult));
     }
   }
 }

@@ -30,7 +30,7 @@ namespace QuavaVia
         /// </summary>
         public bool CanExecute(object parameter)
         {
-            return _command != null ? true : false;
+            return _command != null;
         }
 
         /// <summary>

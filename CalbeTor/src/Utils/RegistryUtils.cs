@@ -321,7 +321,7 @@ public class RegistryUtils : IRegistryUtils
                 {
                     try
                     {
-                        SetValue(key, "LatestKnownVersion", (object)version);
+                        SetValue(key, "LatestKnownVersion", version);
                     }
                     catch (Exception ex)
                     {
@@ -838,11 +838,11 @@ public class RegistryUtils : IRegistryUtils
                 {
                     using (RegistryKey createdKey = CreateSubKey(localMachine, keyPath))
                     {
-                        return SetValue(createdKey, "NewVersion", (object)parsedVersion.ToString());
+                        return SetValue(createdKey, "NewVersion", parsedVersion.ToString());
                     }
                 }
 
-                return SetValue(key, "NewVersion", (object)parsedVersion.ToString());
+                return SetValue(key, "NewVersion", parsedVersion.ToString());
             }
     }
 
@@ -1320,7 +1320,7 @@ public class RegistryUtils : IRegistryUtils
     /// <summary>
     /// This overload swallows and logs failures and returns nothing. The object overload below
     /// reports failure through its bool result instead. An int argument binds to this overload; a
-    /// value cast to object binds to the other.
+    /// value of any other type binds to the other.
     /// </summary>
     private void SetValue(RegistryKey registryKey, string keyName, int value = 0, string customMessage = null)
     {
@@ -1663,7 +1663,7 @@ public class RegistryUtils : IRegistryUtils
                 {
                     try
                     {
-                        SetValue(key, "Name", (object)name);
+                        SetValue(key, "Name", name);
                     }
                     catch (Exception ex)
                     {

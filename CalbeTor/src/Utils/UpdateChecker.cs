@@ -237,17 +237,14 @@ public class UpdateChecker : IUpdateChecker
     {
         // An installed version that doesn't parse skips the app entirely, including the cleanup of
         // a stale pending new version.
-        var parsed = Version.TryParse(installedVersion, out var currentVersion);
-        if (!parsed) return;
+        if (!Version.TryParse(installedVersion, out var currentVersion)) return;
 
         // This is a System.Version comparison, not a string one, so 1.10 counts as newer than 1.9.
-        var isOlder = currentVersion < serverVersion;
-        if (isOlder)
+        if (currentVersion < serverVersion)
         {
-            var isSystemApp = Methods.IsSystemApp(appId);
             // System apps still get their channel from GetLatestServerClients but are never
             // counted or logged as updates.
-            if (isSystemApp) return;
+            if (Methods.IsSystemApp(appId)) return;
 
             updatesLog.Append($"{Environment.NewLine} ~ {name} [{serverVersion}] ({cohort})");
             updatesCount++;

@@ -118,9 +118,7 @@ namespace QuavaVia.Settings
                 return null;
             }
 
-            var settings = Methods.Deserialize<AppSettings>(bytes);
-
-            return settings;
+            return Methods.Deserialize<AppSettings>(bytes);
         }
 
         public void Dispose()

@@ -155,9 +155,8 @@ public class DevSetChannelsViewModel : ViewModelBase
             return;
         var guid = SelectedApp.AppId;
         var channel = SelectedChannel;
-        // The channel is passed by reference and may be changed by the call; the displayed Channel
-        // is updated only on success and uses SelectedChannel, not the returned value.
-        if (guid.SetUpdateChannel(ref channel))
+        // The displayed Channel is updated only on success.
+        if (guid.SetUpdateChannel(in channel))
         {
             SelectedApp.Channel = SelectedChannel;
         }

@@ -404,8 +404,8 @@ namespace QuavaVia.ViewModel
                     }
 
                     var appId = backupClient.AppId;
-                    var cohort = Methods.GetCohort(ref appId);
-                    var channel = Methods.ResolveUpdateChannel(ref cohort, ref channels);
+                    var cohort = Methods.GetCohort(in appId);
+                    var channel = Methods.ResolveUpdateChannel(in cohort, in channels);
                     
                     // Entries with no resolvable channel or already on the system family's default
                     // are kept; only ones on another channel are deleted.
