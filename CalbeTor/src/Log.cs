@@ -94,9 +94,9 @@ public sealed class Log
         DateTime now = DateTime.Now;
 
         logFile = $"QuavaVia_{now:yyyy_MM_dd_HH_mm_ss_fff}.log";
-        string dateHeader = $"#####################################################################################{Environment.NewLine}" +
+        string dateHeader = $"{Constants.LogHashes}{Environment.NewLine}" +
                             $"Starting new log file on {now:dd/MM/yyyy} at {now:HH:mm:ss}{Environment.NewLine}" +
-                            $"#####################################################################################";
+                            $"{Constants.LogHashes}";
 
         WriteLine(dateHeader);
     }
@@ -128,9 +128,9 @@ public sealed class Log
             if (File.Exists(fullPath) && new FileInfo(fullPath).Length >= MaxLogFileSize)
             {
                 string header = $"{Environment.NewLine}" +
-                                $"#####################################################################################{Environment.NewLine}" +
+                                $"{Constants.LogHashes}{Environment.NewLine}" +
                                 $"Ending log file on {DateTime.Now:dd/MM/yyyy} at {DateTime.Now:HH:mm:ss}{Environment.NewLine}" +
-                                $"#####################################################################################";
+                                $"{Constants.LogHashes}";
                 File.AppendAllText(fullPath, header + Environment.NewLine);
 
                 // The header goes into the new file before the pending message, and since that

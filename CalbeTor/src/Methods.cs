@@ -24,9 +24,7 @@ namespace CalbeTor
         };
 
         /// <summary>
-        /// These are prefs.json property names. The editing methods below repeat
-        /// "updateclientdata", "apps" and "ap" as literals, so any rename must be made in both
-        /// places.
+        /// These are prefs.json property names.
         /// </summary>
         private const string cPrefsEulaRequired = "eula_required";
         private const string cPrefsUpdateClientData = "updateclientdata";
@@ -522,7 +520,7 @@ namespace CalbeTor
             if (process.ExitCode == 0)
             {
                 // we should also remove orphan reg keys left by install shield like installer fw x123
-                using RegistryKey? rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                using RegistryKey? rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey(Constants.WinUninstallKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (rk != null && !string.IsNullOrEmpty(appKey))
                     rk.DeleteSubKeyTree(appKey, false);
                 return true;
@@ -631,7 +629,7 @@ namespace CalbeTor
         {
             // A missing or unreadable file returns null. Invalid JSON is logged by Deserialize and
             // also returns null.
-            var path = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var path = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
 
             if (Methods.LoadFile(path, out string? data))
             {
@@ -759,7 +757,7 @@ namespace CalbeTor
                 return false;
             }
             
-            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
 
             if (!File.Exists(filePath))
             {
@@ -777,8 +775,8 @@ namespace CalbeTor
                 // All three levels must be objects. If any is missing or of another type, nothing
                 // is created and the file is left as it is.
                 if (jDoc is not JsonObject rootJsonObject ||
-                    rootJsonObject["updateclientdata"] is not JsonObject updateClientDataJsonObject ||
-                    updateClientDataJsonObject["apps"] is not JsonObject appsJsonObject)
+                    rootJsonObject[cPrefsUpdateClientData] is not JsonObject updateClientDataJsonObject ||
+                    updateClientDataJsonObject[cPrefsApps] is not JsonObject appsJsonObject)
                 {
                     Log.Instance.Warning(typeof(Methods), "Invalid JSON structure: Missing expected 'updateclientdata' or 'apps' objects.");
 
@@ -794,10 +792,10 @@ namespace CalbeTor
                 {
                     // An unchanged channel returns false without writing. A false result therefore
                     // also covers "nothing to do", not only failure.
-                    if ((string?)guidJsonObject["ap"] == updateChannel)
+                    if ((string?)guidJsonObject[cPrefsAppPropChannel] == updateChannel)
                         return false;
 
-                    guidJsonObject["ap"] = updateChannel;
+                    guidJsonObject[cPrefsAppPropChannel] = updateChannel;
 
                     modified = true;
                 }
@@ -805,7 +803,7 @@ namespace CalbeTor
                 {
                     appsJsonObject[key] = new JsonObject
                     {
-                        ["ap"] = updateChannel
+                        [cPrefsAppPropChannel] = updateChannel
                     };
 
                     modified = true;
@@ -852,7 +850,7 @@ namespace CalbeTor
                 return;
             }
 
-            var filePath = Path.Combine (Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine (Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
             if (!File.Exists(filePath))
             {
                 Log.Instance.Warning(typeof(Methods), "File [" + filePath + "] doesn't exist");
@@ -865,8 +863,8 @@ namespace CalbeTor
                 var jDoc = JsonNode.Parse(File.ReadAllText(filePath));
 
                 if (jDoc is not JsonObject rootJsonObject ||
-                    rootJsonObject["updateclientdata"] is not JsonObject updateClientDataJsonObject ||
-                    updateClientDataJsonObject["apps"] is not JsonObject appsJsonObject)
+                    rootJsonObject[cPrefsUpdateClientData] is not JsonObject updateClientDataJsonObject ||
+                    updateClientDataJsonObject[cPrefsApps] is not JsonObject appsJsonObject)
                 {
                     Log.Instance.Warning(typeof(Methods), "Invalid JSON structure: Missing expected 'updateclientdata' or 'apps' objects.");
 
@@ -895,18 +893,18 @@ namespace CalbeTor
                     {
                         appsJsonObject[key] = new JsonObject
                         {
-                            ["ap"] = updateChannel
+                            [cPrefsAppPropChannel] = updateChannel
                         };
 
                         modified = true;
                     }
-                    else if ((string?)guidJsonObject["ap"] == updateChannel)
+                    else if ((string?)guidJsonObject[cPrefsAppPropChannel] == updateChannel)
                     {
                         continue;
                     }
                     else
                     {
-                        guidJsonObject["ap"] = updateChannel;
+                        guidJsonObject[cPrefsAppPropChannel] = updateChannel;
 
                         modified = true;
                     }
@@ -944,7 +942,7 @@ namespace CalbeTor
                 return;
             }
 
-            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
             if (!File.Exists(filePath))
             {
                 Log.Instance.Error(typeof(Methods), "File [" + filePath + "] doesn't exist");
@@ -958,8 +956,8 @@ namespace CalbeTor
                 var jDoc = JsonNode.Parse(File.ReadAllText(filePath));
 
                 if (jDoc is not JsonObject rootJsonObject ||
-                    rootJsonObject["updateclientdata"] is not JsonObject updateClientDataJsonObject ||
-                    updateClientDataJsonObject["apps"] is not JsonObject appsJsonObject)
+                    rootJsonObject[cPrefsUpdateClientData] is not JsonObject updateClientDataJsonObject ||
+                    updateClientDataJsonObject[cPrefsApps] is not JsonObject appsJsonObject)
                 {
                     Log.Instance.Warning(typeof(Methods), "Invalid JSON structure: Missing expected 'updateclientdata' or 'apps' objects.");
 
@@ -990,11 +988,11 @@ namespace CalbeTor
 
                     // System apps are always forced to "system", whatever defaultChannel is. Every
                     // other app with a valid key gets defaultChannel.
-                    string expectationValue = IsSystemApp(parsedGuid) ? "system" : defaultChannel;
+                    string expectationValue = IsSystemApp(parsedGuid) ? Constants.SystemUpdateChannel : defaultChannel;
 
-                    if ((string?)guidJsonObject["ap"] != expectationValue)
+                    if ((string?)guidJsonObject[cPrefsAppPropChannel] != expectationValue)
                     {
-                        guidJsonObject["ap"] = expectationValue;
+                        guidJsonObject[cPrefsAppPropChannel] = expectationValue;
 
                         modified = true;
                     }
@@ -1020,7 +1018,7 @@ namespace CalbeTor
                     {
                         appsJsonObject[keyValue] = new JsonObject
                         {
-                            ["ap"] = "system"
+                            [cPrefsAppPropChannel] = Constants.SystemUpdateChannel
                         };
 
                         modified = true;
@@ -1046,7 +1044,7 @@ namespace CalbeTor
 
         public static void SetEulaRequired(bool value)
         {
-            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
             if (!File.Exists(filePath))
             {
                 Log.Instance.Warning(typeof(Methods), "File [" + filePath + "] doesn't exist");
@@ -1114,7 +1112,7 @@ namespace CalbeTor
         /// </returns>
         public static bool GetEulaRequired()
         {
-            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
 
             // A missing file yields false, but a missing key, a non-object root or any read or
             // parse error yields true. Callers get different defaults for "no file" and "bad
@@ -1157,7 +1155,7 @@ namespace CalbeTor
         /// <param name="id">The Guid of the app to clean.</param>
         public static void ClearOrphanAppPropsFromPrefs(Guid id)
         {
-            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var filePath = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
 
             if (!File.Exists(filePath))
             {
@@ -1171,7 +1169,7 @@ namespace CalbeTor
 
                 // A missing "updateclientdata" or "apps" level, or a null root, yields null here,
                 // and the method returns without writing.
-                var appsNode = node?["updateclientdata"]?["apps"];
+                var appsNode = node?[cPrefsUpdateClientData]?[cPrefsApps];
 
                 if (appsNode is not JsonObject appsObj)
                     return;
@@ -1188,7 +1186,7 @@ namespace CalbeTor
                 // Collect all properties of the app entry except the update channel
                 var guidKeysToRemove = guidObj
                     .Select(prop => prop.Key)
-                    .Where(key => key != "ap")
+                    .Where(key => key != cPrefsAppPropChannel)
                     .ToList();
 
                 // Apply modifications if needed

@@ -35,9 +35,9 @@ namespace MibeDor
     {
       _systemFamily = GetSystemFamily();
 
-      Log.Instance.Info($"{Environment.NewLine}#####################################################################################" +
+      Log.Instance.Info($"{Environment.NewLine}{Constants.LogHashes}" +
               $"{Environment.NewLine}Starting MibeDor v.{_assembly.Version} | platform [{_systemFamily}] | {Environment.NewLine}" +
-              $"#####################################################################################");
+              $"{Constants.LogHashes}");
 
       // The mutex is named and created initially owned. A second instance, for either argument,
       // logs and exits without doing any work.
@@ -49,7 +49,7 @@ namespace MibeDor
         return;
       }
 
-      if (args.Length > 0 && args[0] == "show_notification")
+      if (args.Length > 0 && args[0] == Constants.ShowNotificationArg)
       {
         Log.Instance.Info(typeof(Program), "show_notification is triggered.");
         // Service Task created this file just before triggering this in UI session.
@@ -67,7 +67,7 @@ namespace MibeDor
           File.Delete(pendingToastFile);
         }
       }
-      else if (args.Length > 0 && args[0] == "check_updates")
+      else if (args.Length > 0 && args[0] == Constants.CheckUpdatesArg)
       {
         Log.Instance.Info(typeof(Program), "check_updates is triggered.");
         var serviceCollection = new ServiceCollection();
@@ -139,7 +139,7 @@ namespace MibeDor
             if (installedver.CompareTo(localVer) < 0)
             {
               _ = RunProcess(IOPath.Combine(Constants.QuavaViaDir, "SolvaTor.exe"),
-            "install_appx", out _);
+            Constants.InstallAppXKey, out _);
             }
           }
           else
@@ -149,7 +149,7 @@ namespace MibeDor
         }
         else
         {
-          _ = RunProcess(IOPath.Combine(Constants.QuavaViaDir, "SolvaTor.exe"), "install_appx", out _);
+          _ = RunProcess(IOPath.Combine(Constants.QuavaViaDir, "SolvaTor.exe"), Constants.InstallAppXKey, out _);
         }
       }
       catch (Exception e)

@@ -54,7 +54,7 @@ namespace QuavaVia
                 return;
             }
 
-            Log.Instance.Info($"{Environment.NewLine}#####################################################################################{Environment.NewLine}Starting {_assembly.Name} v.{_assembly.Version} | platform [{SystemFamily}] | {Environment.NewLine}#####################################################################################");
+            Log.Instance.Info($"{Environment.NewLine}{Constants.LogHashes}{Environment.NewLine}Starting {_assembly.Name} v.{_assembly.Version} | platform [{SystemFamily}] | {Environment.NewLine}{Constants.LogHashes}");
 
             // Runs before the registry is read or written below, so the update file and registry
             // values are not handled while the updater is still running.
@@ -105,7 +105,7 @@ namespace QuavaVia
             services.AddSingleton<IWmiRegListenersContainer, WmiRegListenersContainer>();
             // The settings folder name is the hex form of a fixed string, under
             // CommonApplicationData, so every user of the machine shares it.
-            services.AddSingleton<ISettingsManager>(provider => new SettingsManager(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Brimeto", _assembly.Name,
+            services.AddSingleton<ISettingsManager>(provider => new SettingsManager(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.CompanyName, _assembly.Name,
                 Methods.StringToHex("QuavaViaConfig"))));
             services.AddSingleton<CalbeTor.ServerAPIManagement.IServerRequestsManager, CalbeTor.ServerAPIManagement.ServerRequestsManager>();
             services.AddSingleton<IUpdater, Updater>();
@@ -119,7 +119,7 @@ namespace QuavaVia
         /// </summary>
         private void ParseAndApplyUpdateCheckTempFile()
         {
-            var fileToParse = Path.Combine(Constants.McsUpdateViewerCommonAppDataDir, "temp_update_check_record.json");
+            var fileToParse = Path.Combine(Constants.McsUpdateViewerCommonAppDataDir, Constants.UpdateVersionTempRecordFile);
             if (!File.Exists(fileToParse))
             {
                 return;
@@ -232,7 +232,7 @@ namespace QuavaVia
         /// </summary>
         private bool OfferAcceptEula()
         {
-            var eulaPath = Path.Combine(Path.GetTempPath(), "BrimetoLicense.html");
+            var eulaPath = Path.Combine(Path.GetTempPath(), Constants.BrimetoLicenseFile);
             bool result = false;
             try
             {

@@ -244,7 +244,7 @@ public class Updater: IUpdater
 
             // For dev/QA purposes force prefs to not delay, skip or snooze updates
             // by removing last_checked from prefs.json and from registry
-            var prefsFile = Path.Combine(Constants.BrimetoUpdaterDir, "prefs.json");
+            var prefsFile = Path.Combine(Constants.BrimetoUpdaterDir, Constants.PrefsFileName);
             if (File.Exists(prefsFile))
             {
                 // JsonNode.Parse throws on malformed JSON, and that is reported through the catch
@@ -372,5 +372,5 @@ public class Updater: IUpdater
     }
 
 
-    private const string ServicePrefix = "BrimetoUpdater";
+    private const string ServicePrefix = Constants.BrimetoUpdaterName;
 }

@@ -12,7 +12,7 @@ namespace SolvaTor
         public static void GeneralInstall()
         {
             InstallAppxPackages(
-                Path.Combine(Constants.QuavaViaDir, "BrimetoUpdateSettings", "BrimetoUpdateSettingsLauncher.msix"),
+                Path.Combine(Constants.QuavaViaDir, Constants.BrimetoUpdateSettings, "BrimetoUpdateSettingsLauncher.msix"),
                 GetBrimetoUpdateSettingsDependencies());
         }
 
@@ -25,7 +25,7 @@ namespace SolvaTor
         {
             string dependenciesDir = Path.Combine(
                 Constants.QuavaViaDir,
-                "BrimetoUpdateSettings",
+                Constants.BrimetoUpdateSettings,
                 Path.Combine("Dependencies", "x64")
             );
 

@@ -28,9 +28,9 @@ namespace SolvaTor
             }
             // The notifier task's EventTrigger listens for this source in the Application log, so
             // the source has to exist there.
-            if (!EventLog.SourceExists("BrimetoUpdate"))
+            if (!EventLog.SourceExists(Constants.BrimetoUpdateName))
             {
-                EventLog.CreateEventSource("BrimetoUpdate", "Application");
+                EventLog.CreateEventSource(Constants.BrimetoUpdateName, "Application");
             }
             InstallerUtils.LogEvent($"Starting {_assembly.Name} v.{_assembly.Version} | As admin [{IsUserAdministrator()}]");            
 
@@ -60,7 +60,7 @@ namespace SolvaTor
             {
                 HandleCertificateInstallation();
             }
-            else if (string.Compare(args[0], "install_appx", true) == 0)
+            else if (string.Compare(args[0], Constants.InstallAppXKey, true) == 0)
             {
                 InstallerUtils.GeneralInstall();
             }
@@ -70,15 +70,15 @@ namespace SolvaTor
             }
             else if (string.Compare(args[0], _uninstallAppXKey, true) == 0)
             {
-                InstallerUtils.Remove("BrimetoUpdateSettingsLauncher-6748E521-EDA5-4B4A");
+                InstallerUtils.Remove(Constants.UpdateSettingsPackageName);
             }
             else if (string.Compare(args[0], _uninstallTaskKey, true) == 0)
             {
                 // A failed delete is only logged, so task removal below still runs.
                 try
                 {
-                    InstallerUtils.LogEvent("Deleting file: 4E657741707073");
-                    File.Delete(Path.Combine(Environment.CurrentDirectory, "4E657741707073"));
+                    InstallerUtils.LogEvent("Deleting file: " + Constants.AppsDbName);
+                    File.Delete(Path.Combine(Environment.CurrentDirectory, Constants.AppsDbName));
                 }
                 catch (Exception ex)
                 {
@@ -96,7 +96,7 @@ namespace SolvaTor
 
         static void HandleCertificateInstallation()
         {
-            string certFile = Path.Combine(Environment.CurrentDirectory,"BrimetoUpdateSettings", "Brimeto_MCS_Software.cer");
+            string certFile = Path.Combine(Environment.CurrentDirectory,Constants.BrimetoUpdateSettings, "Brimeto_MCS_Software.cer");
             if (InstallCertificate(certFile))
                 InstallerUtils.LogEvent($"Successfully installed:{Environment.NewLine}# {certFile}");
             else
@@ -116,9 +116,9 @@ namespace SolvaTor
                     if (taskToDelete != null)
                         ts.RootFolder.DeleteTask("BrimetoUpdateNotifierTask", false);
 
-                    Microsoft.Win32.TaskScheduler.Task legacyTask = ts.FindTask("MibeDor", true);
+                    Microsoft.Win32.TaskScheduler.Task legacyTask = ts.FindTask(Constants.MibeDorName, true);
                     if (legacyTask != null)
-                        ts.RootFolder.DeleteTask("MibeDor", false);
+                        ts.RootFolder.DeleteTask(Constants.MibeDorName, false);
                     
                     if (install)
                     {
@@ -136,7 +136,7 @@ namespace SolvaTor
                         hourlyTrigger.Repetition.Interval = TimeSpan.FromHours(1);
                         backgroundTaskDef.Triggers.Add(hourlyTrigger);
 
-                        backgroundTaskDef.Actions.Add(new ExecAction(brimetoUpdateExeInstallPath, "check_updates"));
+                        backgroundTaskDef.Actions.Add(new ExecAction(brimetoUpdateExeInstallPath, Constants.CheckUpdatesArg));
 
                         backgroundTaskDef.Settings.DisallowStartIfOnBatteries = false;
                         backgroundTaskDef.Settings.StartWhenAvailable = false;
@@ -148,7 +148,7 @@ namespace SolvaTor
                         backgroundTaskDef.Principal.LogonType = TaskLogonType.ServiceAccount;
                         backgroundTaskDef.Principal.RunLevel = TaskRunLevel.Highest;
 
-                        Microsoft.Win32.TaskScheduler.Task bgTask = ts.RootFolder.RegisterTaskDefinition("MibeDor", backgroundTaskDef);
+                        Microsoft.Win32.TaskScheduler.Task bgTask = ts.RootFolder.RegisterTaskDefinition(Constants.MibeDorName, backgroundTaskDef);
 
 
                         // --- TASK 2: The Interactive Toast Notifier ---
@@ -156,9 +156,9 @@ namespace SolvaTor
                         notificationTaskDef.RegistrationInfo.Description = "Shows Brimeto update toast notifications to the active user.";
 
                         // Hook into the local event log so it triggers when the update event is written
-                        notificationTaskDef.Triggers.Add(new EventTrigger("Application", "BrimetoUpdate", 10017));
+                        notificationTaskDef.Triggers.Add(new EventTrigger("Application", Constants.BrimetoUpdateName, Constants.NotificationsEventId));
 
-                        notificationTaskDef.Actions.Add(new ExecAction(brimetoUpdateExeInstallPath, "show_notification"));
+                        notificationTaskDef.Actions.Add(new ExecAction(brimetoUpdateExeInstallPath, Constants.ShowNotificationArg));
 
                         notificationTaskDef.Settings.DisallowStartIfOnBatteries = false;                        
                         notificationTaskDef.Settings.StopIfGoingOnBatteries = false;
@@ -171,7 +171,7 @@ namespace SolvaTor
                         notificationTaskDef.Principal.LogonType = TaskLogonType.Group;
                         notificationTaskDef.Principal.RunLevel = TaskRunLevel.Highest;
 
-                        Microsoft.Win32.TaskScheduler.Task notTask = ts.RootFolder.RegisterTaskDefinition("BrimetoUpdateNotificationsTask", notificationTaskDef);
+                        Microsoft.Win32.TaskScheduler.Task notTask = ts.RootFolder.RegisterTaskDefinition(Constants.BrimetoUpdateNotificationsTaskName, notificationTaskDef);
 
 
                         // --- Wrap up ---
@@ -203,8 +203,8 @@ namespace SolvaTor
         {
             InstallerUtils.LogEvent("Deleting task MibeDor");
             // The false argument means a task that no longer exists does not throw.
-            TaskService.Instance.RootFolder.DeleteTask("MibeDor", false);
-            TaskService.Instance.RootFolder.DeleteTask("BrimetoUpdateNotificationsTask", false);
+            TaskService.Instance.RootFolder.DeleteTask(Constants.MibeDorName, false);
+            TaskService.Instance.RootFolder.DeleteTask(Constants.BrimetoUpdateNotificationsTaskName, false);
         }
 
         static void LogExit()

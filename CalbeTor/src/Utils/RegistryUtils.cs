@@ -13,14 +13,14 @@ namespace CalbeTor.Utils;
 
 public class RegistryUtils : IRegistryUtils
 {
-    private const string c_UpdateKey = "SOFTWARE\\WOW6432Node\\Brimeto\\Update";
+    private const string c_UpdateKey = Constants.BrimetoUpdateKeyName;
     private const string c_ClientsKey = c_UpdateKey + "\\Clients";
     private const string c_ClientStateKey = c_UpdateKey + "\\ClientState";
     private const string c_UpdateManagementKey = c_UpdateKey + "\\UpdateManagement";
     private const string c_BackupKey = c_UpdateKey + "\\Backup";
-    private const string c_UpdateDevKey = "SOFTWARE\\WOW6432Node\\Brimeto\\UpdateDev";
+    private const string c_UpdateDevKey = Constants.BrimetoUpdateDevKeyName;
     private const string c_LegacyPoliciesKey = "Software\\\\Policies\\\\Brimeto\\\\Update";
-    private const string c_UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+    private const string c_UninstallKey = Constants.WinUninstallKey;
 
     private readonly object m_writeLock = new object();
 

@@ -296,7 +296,7 @@ public class UpdateChecker : IUpdateChecker
                 // stored cohort, then the system family as the default.
                 if (Methods.IsSystemApp(appId))
                 {
-                    channel = "system";
+                    channel = Constants.SystemUpdateChannel;
                 }
                 else if (!cohorts.TryGetValue(appId, out channel))
                 {
@@ -355,7 +355,7 @@ public class UpdateChecker : IUpdateChecker
             Directory.CreateDirectory(Constants.McsUpdateViewerCommonAppDataDir);
 
             var content = Methods.Serialize(record);
-            var filePath = Path.Combine(Constants.McsUpdateViewerCommonAppDataDir, "temp_update_check_record.json");
+            var filePath = Path.Combine(Constants.McsUpdateViewerCommonAppDataDir, Constants.UpdateVersionTempRecordFile);
             Log.Instance.Info(typeof(UpdateChecker), "Writing update version temp record file " + filePath);
             // The file is overwritten on every check. Write errors are logged and not rethrown, so
             // the check result is still returned.

@@ -38,11 +38,11 @@ public class HomeViewModel : ViewModelBase
     /// is doubled before it is put into the query.
     /// </summary>
     private static readonly string _updateClientsQuery =
-        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND RootPath='{@"SOFTWARE\WOW6432Node\Brimeto\Update\Clients".Replace("\\", "\\\\")}'";
+        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='{Constants.MachineRoot}' AND RootPath='{Constants.UpdateClientsSubKeyName.Replace("\\", "\\\\")}'";
     private static readonly string _updateClientStateQuery =
-        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND RootPath='{@"SOFTWARE\WOW6432Node\Brimeto\Update\ClientState".Replace("\\", "\\\\")}'";
+        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='{Constants.MachineRoot}' AND RootPath='{Constants.UpdateClientStateSubKeyName.Replace("\\", "\\\\")}'";
     private static readonly string _updateManagementQuery =
-        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND RootPath='{@"SOFTWARE\WOW6432Node\Brimeto\Update\UpdateManagement".Replace("\\", "\\\\")}'";
+        $"SELECT * FROM RegistryTreeChangeEvent WHERE Hive='{Constants.MachineRoot}' AND RootPath='{Constants.UpdateManagementSubKeyName.Replace("\\", "\\\\")}'";
 
     private readonly WmiRegistryEventListener _updateClientsListener;
     private readonly WmiRegistryEventListener _updateClientStateListener;
