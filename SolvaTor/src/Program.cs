@@ -126,7 +126,6 @@ namespace SolvaTor
 
                         InstallerUtils.LogEvent("Adding tasks for Brimeto Update Service.");
 
-                        // --- TASK 1: The Active Background Downloader ---
                         TaskDefinition backgroundTaskDef = ts.NewTask();
                         backgroundTaskDef.RegistrationInfo.Description = "Checks for Brimeto updates in the background unattended.";
 
@@ -151,7 +150,6 @@ namespace SolvaTor
                         Microsoft.Win32.TaskScheduler.Task bgTask = ts.RootFolder.RegisterTaskDefinition(Constants.MibeDorName, backgroundTaskDef);
 
 
-                        // --- TASK 2: The Interactive Toast Notifier ---
                         TaskDefinition notificationTaskDef = ts.NewTask();
                         notificationTaskDef.RegistrationInfo.Description = "Shows Brimeto update toast notifications to the active user.";
 
@@ -174,7 +172,6 @@ namespace SolvaTor
                         Microsoft.Win32.TaskScheduler.Task notTask = ts.RootFolder.RegisterTaskDefinition(Constants.BrimetoUpdateNotificationsTaskName, notificationTaskDef);
 
 
-                        // --- Wrap up ---
                         if (bgTask != null && notTask != null)
                         {
                             InstallerUtils.LogEvent("Success adding background and UI tasks.");
