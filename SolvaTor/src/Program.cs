@@ -169,10 +169,10 @@ namespace SolvaTor
                         notificationTaskDef.Principal.LogonType = TaskLogonType.Group;
                         notificationTaskDef.Principal.RunLevel = TaskRunLevel.Highest;
 
-                        Microsoft.Win32.TaskScheduler.Task notTask = ts.RootFolder.RegisterTaskDefinition(Constants.BrimetoUpdateNotificationsTaskName, notificationTaskDef);
+                        Microsoft.Win32.TaskScheduler.Task notificationTask = ts.RootFolder.RegisterTaskDefinition(Constants.BrimetoUpdateNotificationsTaskName, notificationTaskDef);
 
 
-                        if (bgTask != null && notTask != null)
+                        if (bgTask != null && notificationTask != null)
                         {
                             InstallerUtils.LogEvent("Success adding background and UI tasks.");
                             // Runs the first check now instead of waiting for the first hourly
